@@ -34,9 +34,12 @@ install() {
 
 build() {
   dotnet build CalviDex.sln -c Release -nologo -v q
-  # libuser32.so accanto a CalviDex.dll, dove Mono la cerca per "user32.dll"
+  # libuser32.so accanto a CalviDex.dll, dove Mono la cerca per "user32.dll"; la callback nativa dell'host
   for d in tests/*/bin/Release/net48 examples/*/bin/Release/net48; do
-    if [ -f "$d/CalviDex.dll" ]; then $CC -shared -fPIC -o "$d/libuser32.so" stubs/user32/user32.c -ldl; fi
+    if [ -f "$d/CalviDex.dll" ]; then
+      $CC -shared -fPIC -o "$d/libuser32.so" stubs/user32/user32.c -ldl
+      $CC -shared -fPIC -o "$d/libhostcallback.so" examples/Host/hostcallback.c
+    fi
   done
 }
 

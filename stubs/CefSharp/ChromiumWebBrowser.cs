@@ -98,12 +98,12 @@ namespace CefSharp.WinForms
 
 		public void Load(string surl)
 		{
-			mo_queue.Add(() => RunNavigation(surl, null, TransitionType.Explicit, -1));
+			mo_queue.Add(() => RunNavigation(surl, null, TransitionType.Explicit, 0));
 		}
 
 		public void LoadString(string shtml, string surl)
 		{
-			mo_queue.Add(() => RunNavigation(surl, shtml, TransitionType.Explicit, -1));
+			mo_queue.Add(() => RunNavigation(surl, shtml, TransitionType.Explicit, 0));
 		}
 
 		public void Reload() { MoveInHistory(0, TransitionType.Reload); }
@@ -183,7 +183,7 @@ namespace CefSharp.WinForms
 			});
 		}
 
-		//una navigazione intera sul thread di lavoro; istep -1 aggiunge una voce di cronologia
+		//una navigazione intera sul thread di lavoro; quella esplicita aggiunge una voce di cronologia
 		private void RunNavigation(string surl, string shtml, TransitionType otype, int istep)
 		{
 			mb_stop = false;
@@ -233,7 +233,7 @@ namespace CefSharp.WinForms
 			Raise(AddressChanged, new AddressChangedEventArgs(surl));
 			lock (mo_history)
 			{
-				if (istep == -1)
+				if (otype == TransitionType.Explicit)
 				{
 					mo_history.RemoveRange(mi_historyindex + 1, mo_history.Count - mi_historyindex - 1);
 					mo_history.Add(new string[] { surl, shtml });

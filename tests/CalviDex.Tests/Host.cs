@@ -16,10 +16,14 @@ namespace CalviDex.Tests
 	//l'host nativo come lo vede la libreria: una callback vera, che registra cio che riceve
 	public static class Host
 	{
-		[StructLayout(LayoutKind.Sequential)]
-		public struct Tag { public int Id, Cmd, P1, P2, P3; }
+		//la callback nativa (examples/Host/hostcallback.c) inoltra qui i campi di TAG_BRWCALLBACK
+		public delegate int Forward(int iid, int icmd, int iparam1, int iparam2, int iparam3);
 
-		public delegate int Callback(Tag otag);
+		[DllImport("hostcallback")]
+		static extern void SetHostForward(Forward oforward);
+
+		[DllImport("hostcallback")]
+		static extern IntPtr GetHostCallback();
 
 		public class Event
 		{
@@ -28,8 +32,8 @@ namespace CalviDex.Tests
 			public string Text;
 		}
 
-		static readonly Callback mo_callback = OnCallback;
-		public static readonly int CallbackPointer = Marshal.GetFunctionPointerForDelegate(mo_callback).ToInt32();
+		static readonly Forward mo_forward = OnCallback;
+		public static readonly int CallbackPointer = Register();
 		public static readonly List<Event> Events = new List<Event>();
 		//risposta dell'host a un evento: non zero vieta o segna come gestito
 		public static Func<Event, int> Answer = e => 0;
@@ -41,10 +45,16 @@ namespace CalviDex.Tests
 			BrowserIni.TCallBackCommand.cbckBeforeBrowserPopupEvent, BrowserIni.TCallBackCommand.cbckFileDownloadedEvent,
 			BrowserIni.TCallBackCommand.cbckSourceHtmlEvent };
 
-		static int OnCallback(Tag otag)
+		static int Register()
 		{
-			Event o_event = new Event { Id = otag.Id, Cmd = (BrowserIni.TCallBackCommand)otag.Cmd, P1 = otag.P1, P2 = otag.P2, P3 = otag.P3 };
-			if (Array.IndexOf(ma_strings, o_event.Cmd) >= 0) { o_event.Text = Marshal.PtrToStringAnsi(new IntPtr(otag.P1), otag.P2); }
+			SetHostForward(mo_forward);
+			return GetHostCallback().ToInt32();
+		}
+
+		static int OnCallback(int iid, int icmd, int iparam1, int iparam2, int iparam3)
+		{
+			Event o_event = new Event { Id = iid, Cmd = (BrowserIni.TCallBackCommand)icmd, P1 = iparam1, P2 = iparam2, P3 = iparam3 };
+			if (Array.IndexOf(ma_strings, o_event.Cmd) >= 0) { o_event.Text = Marshal.PtrToStringAnsi(new IntPtr(iparam1), iparam2); }
 			lock (Events) { Events.Add(o_event); }
 			return Answer(o_event);
 		}
@@ -61,6 +71,7 @@ namespace CalviDex.Tests
 			Init();
 			int li_handle = BrowserManager.NwBrwsrCalviDex();
 			WaitFor(li_handle, BrowserIni.TCallBackCommand.cbckLoadEndEvent);
+			Pump(200);
 			Clear();
 			return li_handle;
 		}
@@ -108,6 +119,40 @@ namespace CalviDex.Tests
 		{
 			Stopwatch o_watch = Stopwatch.StartNew();
 			do { Application.DoEvents(); System.Threading.Thread.Sleep(5); } while (o_watch.ElapsedMilliseconds < ims);
+		}
+
+		//server di prova su 127.0.0.1: /slow attende, /file.bin e un allegato, il resto una pagina col titolo T + percorso
+		static string ms_prefix;
+
+		public static string Url(string spath)
+		{
+			if (ms_prefix == null)
+			{
+				var o_port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				o_port.Start();
+				ms_prefix = "http://127.0.0.1:" + ((System.Net.IPEndPoint)o_port.LocalEndpoint).Port + "/";
+				o_port.Stop();
+				var o_listener = new System.Net.HttpListener();
+				o_listener.Prefixes.Add(ms_prefix);
+				o_listener.Start();
+				new System.Threading.Thread(() => { while (true) { Serve(o_listener.GetContext()); } }) { IsBackground = true }.Start();
+			}
+			return ms_prefix + spath;
+		}
+
+		static void Serve(System.Net.HttpListenerContext octx)
+		{
+			string ls_path = octx.Request.Url.AbsolutePath.TrimStart('/');
+			byte[] larr_body = System.Text.Encoding.UTF8.GetBytes("<html><head><title>T" + ls_path + "</title></head><body>page " + ls_path + "</body></html>");
+			if (ls_path == "slow") { System.Threading.Thread.Sleep(3000); }
+			if (ls_path == "file.bin")
+			{
+				octx.Response.ContentType = "application/octet-stream";
+				octx.Response.AddHeader("Content-Disposition", "attachment; filename=\"file.bin\"");
+				larr_body = new byte[] { 1, 2, 3, 4 };
+			}
+			else { octx.Response.ContentType = "text/html"; }
+			try { octx.Response.OutputStream.Write(larr_body, 0, larr_body.Length); octx.Response.Close(); } catch { }
 		}
 
 		//il pannello BrowserCEF3 e il suo controllo del browser, letti dai campi privati
