@@ -506,6 +506,9 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
         }
 
         public void SetBrowserItemZoomLevel(double fzoomlevel) {
+            if (this.mo_frm_chrome != null) {
+                try { mo_frm_chrome.SetZoomLevel(fzoomlevel); } catch { }
+            }
         }
 
         public int CanBrowserItemFocus() {

@@ -334,7 +334,7 @@ namespace CefSharp.WinForms
 		private void Download(string surl, byte[] arrbody, string sdisposition)
 		{
 			Match o_name = Regex.Match(sdisposition, "filename=\"?([^\";]+)");
-			DownloadItem o_item = new DownloadItem { OriginalUrl = surl, SuggestedFileName = o_name.Success ? o_name.Groups[1].Value : Path.GetFileName(new Uri(surl).LocalPath) };
+			DownloadItem o_item = new DownloadItem { OriginalUrl = surl, SuggestedFileName = o_name.Success ? o_name.Groups[1].Value : surl.Substring(surl.LastIndexOf('/') + 1) };
 			DownloadCallback o_callback = new DownloadCallback();
 			IDownloadHandler o_handler = DownloadHandler;
 			if (o_handler != null)
