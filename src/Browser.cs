@@ -162,6 +162,19 @@ namespace CalviDex
                 }
             }
         }
+        public void SetBrowserFocus()
+        {
+            if (this.mo_brwitem_browser != null)
+            {
+                lock (this.mo_brwitem_browser)
+                {
+                    if (this.mo_brwitem_browser != null)
+                    {
+                        this.mo_brwitem_browser.SetBrowserItemFocus();
+                    }
+                }
+            }
+        }
         /// <summary>
         /// Returns 0 when there is no browser. Otherwise returns the browser's own result
         /// unchanged.

@@ -83,6 +83,7 @@ namespace CalviDex {
             mo_frm_chrome.LifeSpanHandler = new BrowserCEF3LifeSpanHandler(this);
             mo_frm_chrome.DownloadHandler = new BrowserCEF3DownloadHandler(this);
             mo_frm_chrome.RenderProcessMessageHandler = new BrowserCEF3RenderProcessMessageHandler(this);
+            mo_frm_chrome.FocusHandler = new BrowserCEF3FocusHandles(this);
             mo_frm_chrome.TabStop = true;
         }
 
@@ -439,6 +440,9 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
                 if (mo_frm_chrome.RenderProcessMessageHandler != null) {
                     mo_frm_chrome.RenderProcessMessageHandler = null;
                 }
+                if (mo_frm_chrome.FocusHandler != null) {
+                    mo_frm_chrome.FocusHandler = null;
+                }
             } catch { }
         }
         
@@ -463,6 +467,9 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
                 }
                 if (mo_frm_chrome.RenderProcessMessageHandler != null) {
                     mo_frm_chrome.RenderProcessMessageHandler = null;
+                }
+                if (mo_frm_chrome.FocusHandler != null) {
+                    mo_frm_chrome.FocusHandler = null;
                 }
             } catch { }
         }
@@ -508,6 +515,15 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
         public void SetBrowserItemZoomLevel(double fzoomlevel) {
             if (this.mo_frm_chrome != null) {
                 try { mo_frm_chrome.SetZoomLevel(fzoomlevel); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// passa il focus al browser item
+        /// </summary>
+        public void SetBrowserItemFocus() {
+            if (this.mo_frm_chrome != null) {
+                try { mo_frm_chrome.Focus(); } catch { }
             }
         }
 
@@ -646,8 +662,21 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
             FormDeleteHandler();
         }
 
+        /// <summary>
+        /// True only when the evaluation succeeds and its value is the boolean true. Messages are
+        /// pumped while waiting, because page events raised by the script Invoke back to this thread.
+        /// </summary>
         public bool BrowserItemGetV8ContextEval(string sevaluate) {
-            return false;
+            if (this.mo_frm_chrome == null) { return false; }
+            bool bres = false;
+            try {
+                Task<JavascriptResponse> otask = mo_frm_chrome.EvaluateScriptAsync(sevaluate);
+                while (!otask.Wait(10)) { Application.DoEvents(); }
+                bres = otask.Result.Success && (otask.Result.Result is bool) && (bool)otask.Result.Result;
+            } catch {
+                bres = false;
+            }
+            return bres;
         }
 
         protected override void Dispose(bool disposing) {

@@ -253,6 +253,17 @@ namespace CalviDex
 		//procedura che determina il passaggio di focus al controllo browser
 		public static void StFcsCalviDex(int ibrowserhandle)
 		{
+			if(!BrowserManager.obrowserlist.ContainsKey(ibrowserhandle))
+			{
+				return;
+			}
+			try
+			{
+				BrowserManager.obrowserlist[ibrowserhandle].SetBrowserFocus();
+			}
+			catch
+			{
+			}
 		}
 
 		//procedura che determina il passaggio di focus al controllo browser

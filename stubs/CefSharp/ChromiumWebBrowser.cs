@@ -459,13 +459,13 @@ namespace CefSharp.WinForms
 
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
-			e.Handled = RaiseKey(KeyType.RawKeyDown, e.KeyValue, e.Modifiers);
+			e.Handled = RaiseKey(KeyType.RawKeyDown, (int)e.KeyCode, e.Modifiers);
 			base.OnKeyDown(e);
 		}
 
 		protected override void OnKeyUp(KeyEventArgs e)
 		{
-			e.Handled = RaiseKey(KeyType.KeyUp, e.KeyValue, e.Modifiers);
+			e.Handled = RaiseKey(KeyType.KeyUp, (int)e.KeyCode, e.Modifiers);
 			base.OnKeyUp(e);
 		}
 

@@ -161,10 +161,14 @@ namespace CalviDex.Tests
 			return o.GetType().GetField(sname, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(o);
 		}
 
+		public static Browser BrowserOf(int ihandle)
+		{
+			return ((Dictionary<int, Browser>)typeof(BrowserManager).GetField("obrowserlist", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[ihandle];
+		}
+
 		public static BrowserCEF3 Panel(int ihandle)
 		{
-			var o_list = (Dictionary<int, Browser>)typeof(BrowserManager).GetField("obrowserlist", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			return (BrowserCEF3)Field(o_list[ihandle], "mo_brwitem_browser");
+			return (BrowserCEF3)Field(BrowserOf(ihandle), "mo_brwitem_browser");
 		}
 
 		public static CefSharp.WinForms.ChromiumWebBrowser Chrome(int ihandle)
