@@ -53,7 +53,7 @@ build
 case "${1:-build}" in
   test)
     cd tests/CalviDex.Tests/bin/Release/net48
-    run32 "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    run32 "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
       CalviDex.Tests.dll -noappdomain -parallel none ;;
   example)
     cd examples/Host/bin/Release/net48 && run32 Host.exe ;;

@@ -109,7 +109,7 @@ namespace Host
 				}
 				object o_result = o_method.Invoke(null, larr_values);
 				if (o_method.ReturnType != typeof(void)) { Console.WriteLine(ls_name + " -> " + o_result); }
-				if (ls_name == "GtMnRlCalviDex") { Console.WriteLine(ls_name + " url: " + Marshal.PtrToStringAnsi(lo_allocated[0])); }
+				if (ls_name == "GtMnRlCalviDex" && (int)o_result > 0) { Console.WriteLine(ls_name + " url: " + Marshal.PtrToStringAnsi(lo_allocated[0])); }
 				if (ls_name == "NNtlzCalviDex") { mb_shutdown = true; }
 			}
 			catch (Exception e)
