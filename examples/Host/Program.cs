@@ -76,7 +76,7 @@ namespace Host
 			int li_tokens = 0;
 			for (int i = 0; i < larr_params.Length; i++)
 			{
-				if (larr_params[i].Name == "icallbackfunc" || (larr_params[i].ParameterType == typeof(IntPtr) && (i + 1 == larr_params.Length || larr_params[i + 1].ParameterType != typeof(int)))) { continue; }
+				if (larr_params[i].Name == "icallbackfunc" || IsHostHandle(larr_params, i)) { continue; }
 				if (larr_params[i].ParameterType == typeof(IntPtr)) { i++; }
 				li_tokens++;
 			}
@@ -90,20 +90,16 @@ namespace Host
 				{
 					Type o_type = larr_params[i].ParameterType;
 					if (larr_params[i].Name == "icallbackfunc") { larr_values[i] = GetHostCallback().ToInt32(); }
-					else if (o_type == typeof(IntPtr) && (i + 1 == larr_params.Length || larr_params[i + 1].ParameterType != typeof(int))) { larr_values[i] = mo_hostpanel.Handle; }
-					else if (o_type == typeof(IntPtr) && ls_name == "GtMnRlCalviDex")
-					{
-						int li_size = int.Parse(larr_args[li_arg++]);
-						larr_values[i] = Marshal.AllocHGlobal(li_size);
-						larr_values[++i] = li_size;
-						lo_allocated.Add((IntPtr)larr_values[i - 1]);
-					}
+					else if (IsHostHandle(larr_params, i)) { larr_values[i] = mo_hostpanel.Handle; }
 					else if (o_type == typeof(IntPtr))
 					{
+						//GtMnRlCalviDex riceve un buffer della dimensione data, le altre una stringa
 						string ls_text = larr_args[li_arg++];
-						larr_values[i] = Marshal.StringToHGlobalAnsi(ls_text);
-						larr_values[++i] = ls_text.Length;
-						lo_allocated.Add((IntPtr)larr_values[i - 1]);
+						int li_length = ls_name == "GtMnRlCalviDex" ? int.Parse(ls_text) : ls_text.Length;
+						IntPtr p = ls_name == "GtMnRlCalviDex" ? Marshal.AllocHGlobal(li_length) : Marshal.StringToHGlobalAnsi(ls_text);
+						lo_allocated.Add(p);
+						larr_values[i] = p;
+						larr_values[++i] = li_length;
 					}
 					else { larr_values[i] = Convert.ChangeType(larr_args[li_arg++], o_type, CultureInfo.InvariantCulture); }
 				}
@@ -120,6 +116,12 @@ namespace Host
 			{
 				foreach (IntPtr p in lo_allocated) { Marshal.FreeHGlobal(p); }
 			}
+		}
+
+		//un IntPtr non seguito da un int e il controllo host
+		static bool IsHostHandle(ParameterInfo[] arrparams, int i)
+		{
+			return arrparams[i].ParameterType == typeof(IntPtr) && (i + 1 == arrparams.Length || arrparams[i + 1].ParameterType != typeof(int));
 		}
 
 		static int OnCallback(int iid, int icmd, int iparam1, int iparam2, int iparam3)

@@ -65,10 +65,11 @@ namespace CalviDex.Tests
 			return WithAnsi(AppPath, (p, n) => BrowserManager.NtlzCalviDex(p, n, 99, CallbackPointer));
 		}
 
-		//un browser nuovo, con il suo about:blank iniziale gia caricato
+		//un browser nuovo, con il suo about:blank iniziale gia caricato e l'host che risponde 0
 		public static int NewBrowser()
 		{
 			Init();
+			Answer = e => 0;
 			int li_handle = BrowserManager.NwBrwsrCalviDex();
 			WaitFor(li_handle, BrowserIni.TCallBackCommand.cbckLoadEndEvent);
 			Pump(200);

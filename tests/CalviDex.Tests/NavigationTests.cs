@@ -7,10 +7,8 @@ using C = CalviDex.BrowserIni.TCallBackCommand;
 namespace CalviDex.Tests
 {
 	[Collection("host")]
-	public class NavigationTests : IDisposable
+	public class NavigationTests
 	{
-		public void Dispose() { Host.Answer = e => 0; }
-
 		static string Source(int ihandle)
 		{
 			Host.Clear();

@@ -8,10 +8,8 @@ using C = CalviDex.BrowserIni.TCallBackCommand;
 namespace CalviDex.Tests
 {
 	[Collection("host")]
-	public class ScriptTests : IDisposable
+	public class ScriptTests
 	{
-		public void Dispose() { Host.Answer = e => 0; }
-
 		static void Run(int ihandle, string sjavascript)
 		{
 			Host.WithAnsi(sjavascript, (p, n) => BrowserManager.XctJvscrptCalviDex(ihandle, p, n));
