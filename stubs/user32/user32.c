@@ -1,7 +1,9 @@
 /* Stand-in per user32.dll di Windows (Linux non l'ha): le sole funzioni che Browser.cs importa.
- * GetWindowLong/SetWindowLong tengono uno stile per handle di finestra; SetParent sposta davvero
- * la finestra X11 (l'handle di un Control in Mono) con XReparentWindow e restituisce il parent
- * che aveva. Compilato a 32 bit in libuser32.so, che Mono carica per "user32.dll". */
+ * GetWindowLong/SetWindowLong tengono uno stile per handle di finestra; SetParent sposta davvero,
+ * con XReparentWindow, il parent X11 dell'handle (in Mono l'handle di un Control e la finestra
+ * interna, dentro una finestra esterna che Mono muove e ridimensiona) nel nuovo parent, e
+ * restituisce il parent che quella finestra esterna aveva. Compilato a 32 bit in libuser32.so,
+ * che Mono carica per "user32.dll". */
 #include <dlfcn.h>
 #include <stdint.h>
 
@@ -42,16 +44,25 @@ typedef int (*XReparentWindowFn)(void *, unsigned long, unsigned long, int, int)
 typedef int (*XQueryTreeFn)(void *, unsigned long, unsigned long *, unsigned long *, unsigned long **, unsigned int *);
 typedef int (*XFn)(void *);
 
+static void *mo_lib, *mo_dpy;
+
+/* il parent X11 di una finestra, 0 se non si puo leggere */
+static unsigned long ParentOf(unsigned long window)
+{
+	unsigned long root = 0, parent = 0, *children = 0;
+	unsigned int n = 0;
+	if (!((XQueryTreeFn)dlsym(mo_lib, "XQueryTree"))(mo_dpy, window, &root, &parent, &children, &n)) return 0;
+	if (children) ((XFn)dlsym(mo_lib, "XFree"))(children);
+	return parent;
+}
+
 uintptr_t SetParent(uintptr_t child, uintptr_t parent)
 {
-	static void *lib, *dpy;
-	if (!lib && !(lib = dlopen("libX11.so.6", RTLD_NOW))) return 0;
-	if (!dpy && !(dpy = ((XOpenDisplayFn)dlsym(lib, "XOpenDisplay"))(0))) return 0;
-	unsigned long root = 0, old = 0, *children = 0;
-	unsigned int n = 0;
-	if (!((XQueryTreeFn)dlsym(lib, "XQueryTree"))(dpy, child, &root, &old, &children, &n)) return 0;
-	if (children) ((XFn)dlsym(lib, "XFree"))(children);
-	((XReparentWindowFn)dlsym(lib, "XReparentWindow"))(dpy, child, parent, 0, 0);
-	((XFn)dlsym(lib, "XFlush"))(dpy);
+	if (!mo_lib && !(mo_lib = dlopen("libX11.so.6", RTLD_NOW))) return 0;
+	if (!mo_dpy && !(mo_dpy = ((XOpenDisplayFn)dlsym(mo_lib, "XOpenDisplay"))(0))) return 0;
+	unsigned long outer = ParentOf(child), old = outer ? ParentOf(outer) : 0;
+	if (!old) return 0;
+	((XReparentWindowFn)dlsym(mo_lib, "XReparentWindow"))(mo_dpy, outer, parent, 0, 0);
+	((XFn)dlsym(mo_lib, "XFlush"))(mo_dpy);
 	return old;
 }

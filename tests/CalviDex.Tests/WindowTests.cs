@@ -78,30 +78,50 @@ namespace CalviDex.Tests
 		static extern IntPtr XOpenDisplay(IntPtr sname);
 
 		[DllImport("libX11.so.6")]
+		static extern bool XTranslateCoordinates(IntPtr odisplay, IntPtr isrc, IntPtr idest, int ix, int iy, out int ixdest, out int iydest, out IntPtr ichild);
+
+		[DllImport("libX11.so.6")]
+		static extern int XGetGeometry(IntPtr odisplay, IntPtr iwindow, out IntPtr iroot, out int ix, out int iy, out uint iwidth, out uint iheight, out uint iborder, out uint idepth);
+
+		[DllImport("libX11.so.6")]
 		static extern int XQueryTree(IntPtr odisplay, IntPtr iwindow, out IntPtr iroot, out IntPtr iparent, out IntPtr ichildren, out uint icount);
 
-		static IntPtr ParentOf(IntPtr iwindow)
+		static readonly IntPtr mo_display = XOpenDisplay(IntPtr.Zero);
+
+		//vero se la finestra X11 sta, a qualunque livello, dentro l'altra
+		static bool IsInside(IntPtr iwindow, IntPtr iancestor)
 		{
-			IntPtr li_root, li_parent, li_children;
+			IntPtr li_root, li_children;
 			uint li_count;
-			XQueryTree(XOpenDisplay(IntPtr.Zero), iwindow, out li_root, out li_parent, out li_children, out li_count);
-			return li_parent;
+			while (iwindow != IntPtr.Zero && iwindow != iancestor)
+			{
+				XQueryTree(mo_display, iwindow, out li_root, out iwindow, out li_children, out li_count);
+			}
+			return iwindow == iancestor;
 		}
 
 		[Fact]
 		public void ParentMovesTheWindowIntoTheHostControlAndBack()
 		{
 			int h = Host.NewBrowser();
-			Form o_form = new Form();
+			Form o_form = new Form { Width = 500, Height = 400 };
 			Panel o_hostpanel = new Panel { Dock = DockStyle.Fill };
 			o_form.Controls.Add(o_hostpanel);
 			o_form.Show();
 			IntPtr li_window = Host.Panel(h).Handle;
-			IntPtr li_original = ParentOf(li_window);
 			BrowserManager.StFrmPrntCalviDex(h, o_hostpanel.Handle);
-			Assert.Equal(o_hostpanel.Handle, ParentOf(li_window));
+			BrowserManager.StFrmBndsCalviDex(h, 30, 40, 200, 100);
+			Host.Pump(300);
+			int li_x, li_y, li_gx, li_gy;
+			uint li_width, li_height, li_border, li_depth;
+			IntPtr li_child, li_root;
+			Assert.True(IsInside(li_window, o_hostpanel.Handle));
+			XTranslateCoordinates(mo_display, li_window, o_hostpanel.Handle, 0, 0, out li_x, out li_y, out li_child);
+			XGetGeometry(mo_display, li_window, out li_root, out li_gx, out li_gy, out li_width, out li_height, out li_border, out li_depth);
+			Assert.Equal(new[] { 30, 40, 200, 100 }, new[] { li_x, li_y, (int)li_width, (int)li_height });
 			BrowserManager.RstFrmPrntCalviDex(h);
-			Assert.Equal(li_original, ParentOf(li_window));
+			Host.Pump(100);
+			Assert.False(IsInside(li_window, o_hostpanel.Handle));
 			o_form.Close();
 		}
 
