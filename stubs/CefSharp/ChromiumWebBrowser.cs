@@ -411,15 +411,20 @@ namespace CefSharp.WinForms
 			Repaint();
 		}
 
-		//window.open: nessuna finestra popup viene creata qui
+		//window.open: se il LifeSpanHandler non la blocca, la popup si apre in una finestra nuova con un suo browser
 		private void OpenWindow(string surl, string sname)
 		{
 			bool lb_nojavascriptaccess = false;
 			IWebBrowser o_newbrowser;
-			if (LifeSpanHandler != null)
+			if (LifeSpanHandler != null && LifeSpanHandler.OnBeforePopup(this, mo_frame, mo_frame, surl, sname ?? "", WindowOpenDisposition.NewPopup, true, null, null, null, ref lb_nojavascriptaccess, out o_newbrowser))
 			{
-				LifeSpanHandler.OnBeforePopup(this, mo_frame, mo_frame, surl, sname ?? "", WindowOpenDisposition.NewPopup, true, null, null, null, ref lb_nojavascriptaccess, out o_newbrowser);
+				return;
 			}
+			BeginInvoke(new MethodInvoker(() => {
+				Form o_form = new Form();
+				o_form.Controls.Add(new ChromiumWebBrowser(surl) { Dock = DockStyle.Fill });
+				o_form.Show();
+			}));
 		}
 
 		//window.close: il browser si chiude solo se il LifeSpanHandler non lo impedisce

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Windows.Forms;
 using CalviDex;
+using CefSharp.WinForms;
 using Xunit;
 using C = CalviDex.BrowserIni.TCallBackCommand;
 
@@ -40,12 +41,38 @@ namespace CalviDex.Tests
 			Assert.False(o_eval("throw new Error('no')"));
 		}
 
+		//la finestra popup il cui browser ha caricato l'url, attesa per al massimo ims millisecondi
+		static Form Popup(string surl, int ims)
+		{
+			System.Diagnostics.Stopwatch o_watch = System.Diagnostics.Stopwatch.StartNew();
+			do
+			{
+				foreach (Form o_form in Application.OpenForms)
+				{
+					ChromiumWebBrowser o_chrome = o_form.Controls.Count > 0 ? o_form.Controls[0] as ChromiumWebBrowser : null;
+					if (o_chrome != null && o_chrome.Address == surl) { return o_form; }
+				}
+				Host.Pump(10);
+			} while (o_watch.ElapsedMilliseconds < ims);
+			return null;
+		}
+
 		[Fact]
 		public void WindowOpenAndCloseReachTheHost()
 		{
 			int h = Host.NewBrowser();
-			Run(h, "window.open('http://example.invalid/p', 'side');");
-			Assert.Equal("http://example.invalid/p\u0001side", Host.WaitFor(h, C.cbckBeforeBrowserPopupEvent).Text);
+			string ls_allowed = Host.Url("allowed"), ls_blocked = Host.Url("blocked");
+			Run(h, "window.open('" + ls_allowed + "', 'side');");
+			Assert.Equal(ls_allowed + "\u0001side", Host.WaitFor(h, C.cbckBeforeBrowserPopupEvent).Text);
+			Form o_popup = Popup(ls_allowed, 10000);
+			Assert.NotNull(o_popup);
+			o_popup.Close();
+
+			Host.Answer = e => e.Cmd == C.cbckBeforeBrowserPopupEvent ? 1 : 0;
+			Run(h, "window.open('" + ls_blocked + "', 'side');");
+			Assert.NotNull(Host.WaitFor(h, C.cbckBeforeBrowserPopupEvent, e => e.Text.StartsWith(ls_blocked)));
+			Assert.Null(Popup(ls_blocked, 1500));
+
 			Run(h, "window.close();");
 			Assert.NotNull(Host.WaitFor(h, C.cbckClose));
 			Assert.False(Host.Chrome(h).IsDisposed);
