@@ -1,8 +1,9 @@
 // Stand-in per CefSharp.WinForms.ChromiumWebBrowser (vedi README): qui non c'e il motore Chromium.
 // Un Control WinForms con un modello di pagina semplice: carica le pagine (System.Net.WebRequest,
 // gli schemi personalizzati registrati in Cef, LoadString), tiene la cronologia, esegue lo script
-// della pagina con Jint, scarica i file e disegna titolo e testo della pagina. Ogni navigazione gira
-// su un thread di lavoro per browser, da cui partono gli eventi e gli handler, come in CEF.
+// della pagina con Jint, scarica i file, apre il menu contestuale predefinito e disegna titolo e
+// testo della pagina. Ogni navigazione gira su un thread di lavoro per browser, da cui partono gli
+// eventi e gli handler, come in CEF.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,6 +33,8 @@ namespace CefSharp.WinForms
 		private readonly string ms_startaddress;
 		private bool mb_started;
 		private volatile bool mb_stop;
+		private volatile bool mb_focusblocked;
+		private readonly ContextMenuStrip mo_menu = new ContextMenuStrip();
 		private WebRequest mo_request;
 		private Engine mo_engine;
 		private string ms_source = "";
@@ -44,6 +47,9 @@ namespace CefSharp.WinForms
 			ms_startaddress = saddress;
 			mo_frame = new BrowserFrame(this);
 			BackColor = Color.White;
+			mo_menu.Items.Add("Back", null, (s, e) => Back());
+			mo_menu.Items.Add("Forward", null, (s, e) => Forward());
+			mo_menu.Items.Add("Reload", null, (s, e) => Reload());
 			mo_worker = new Thread(() => {
 				foreach (Action o_action in mo_queue.GetConsumingEnumerable())
 				{
@@ -186,6 +192,7 @@ namespace CefSharp.WinForms
 		//una navigazione intera sul thread di lavoro; quella esplicita aggiunge una voce di cronologia
 		private void RunNavigation(string surl, string shtml, TransitionType otype, int istep)
 		{
+			surl = CanonicalUrl(surl);
 			mb_stop = false;
 			IsLoading = true;
 			Request o_request = new Request(surl, otype);
@@ -262,6 +269,16 @@ namespace CefSharp.WinForms
 			IsLoading = false;
 			Raise(FrameLoadEnd, new FrameLoadEndEventArgs(mo_frame, surl, li_status));
 			Raise(LoadingStateChanged, new LoadingStateChangedEventArgs());
+		}
+
+		//CEF tratta uno schema personalizzato registrato come schema standard: ne mette in minuscolo schema e host
+		private static string CanonicalUrl(string surl)
+		{
+			int li_host = surl.IndexOf("://");
+			if (li_host < 0 || Cef.Settings == null || !Cef.Settings.CefCustomSchemes.Exists(s => s.SchemeName.Equals(surl.Substring(0, li_host), StringComparison.OrdinalIgnoreCase))) { return surl; }
+			int li_path = surl.IndexOf('/', li_host + 3);
+			if (li_path < 0) { li_path = surl.Length; }
+			return surl.Substring(0, li_path).ToLower() + surl.Substring(li_path);
 		}
 
 		//contenuto di un url: about:blank, uno schema personalizzato, oppure http/https/file
@@ -486,28 +503,32 @@ namespace CefSharp.WinForms
 			CefEventFlags o_flags = ((omodifiers & Keys.Shift) != 0 ? CefEventFlags.ShiftDown : 0)
 				| ((omodifiers & Keys.Control) != 0 ? CefEventFlags.ControlDown : 0)
 				| ((omodifiers & Keys.Alt) != 0 ? CefEventFlags.AltDown : 0);
-			return KeyboardHandler != null && KeyboardHandler.OnKeyEvent(this, mo_frame, otype, ikeycode, 0, o_flags, (omodifiers & Keys.Alt) != 0);
+			return !mb_focusblocked && KeyboardHandler != null && KeyboardHandler.OnKeyEvent(this, mo_frame, otype, ikeycode, 0, o_flags, (omodifiers & Keys.Alt) != 0);
 		}
 
-		//nessun menu contestuale viene disegnato qui
+		//false (o nessun MenuHandler) mostra il menu predefinito al mouse, true lo sopprime
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
-			if (e.Button == MouseButtons.Right && MenuHandler != null)
+			if (e.Button == MouseButtons.Right && (MenuHandler == null || !MenuHandler.RunContextMenu(this, mo_frame, mo_frame, null, null, null)))
 			{
-				MenuHandler.RunContextMenu(this, mo_frame, mo_frame, null, null, null);
+				mo_menu.Items[0].Enabled = CanGoBack;
+				mo_menu.Items[1].Enabled = CanGoForward;
+				mo_menu.Show(this, e.Location);
 			}
 			base.OnMouseUp(e);
 		}
 
-		//true da OnSetFocus rifiuta il focus
+		//true da OnSetFocus rifiuta il focus: passa al contenitore e i tasti non arrivano al browser finche un focus successivo non e concesso
 		protected override void OnGotFocus(EventArgs e)
 		{
 			IFocusHandler o_handler = FocusHandler;
-			if (o_handler != null)
+			mb_focusblocked = o_handler != null && o_handler.OnSetFocus(this, mo_frame, CefFocusSource.FocusSourceSystem);
+			if (mb_focusblocked)
 			{
-				if (o_handler.OnSetFocus(this, mo_frame, CefFocusSource.FocusSourceSystem)) { return; }
-				o_handler.OnGotFocus(this, mo_frame);
+				if (Parent != null) { Parent.Focus(); }
+				return;
 			}
+			if (o_handler != null) { o_handler.OnGotFocus(this, mo_frame); }
 			base.OnGotFocus(e);
 		}
 
@@ -517,6 +538,7 @@ namespace CefSharp.WinForms
 			{
 				Stop();
 				mo_queue.CompleteAdding();
+				mo_menu.Dispose();
 			}
 			base.Dispose(disposing);
 		}

@@ -91,8 +91,19 @@ namespace CalviDex.Tests
 			Raise(h, "OnKeyPress", new KeyPressEventArgs('b'));
 			Assert.NotNull(Host.WaitFor(h, C.cbckKeyEvent, e => e.P1 == 'b' && e.P2 == 3 && e.P3 == 0));
 
+			//0 dall'host: il menu predefinito si apre e Reload ricarica la pagina; 1: nessun menu
+			ToolStripDropDown o_menu = (ToolStripDropDown)Host.Field(Host.Chrome(h), "mo_menu");
 			Raise(h, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
 			Assert.NotNull(Host.WaitFor(h, C.cbckMenuEvent));
+			Assert.True(o_menu.Visible);
+			o_menu.Items[2].PerformClick();
+			Assert.Equal(3, Host.WaitFor(h, C.cbckBeforeBrowserEvent).P3);
+			o_menu.Close();
+			Host.Clear();
+			Host.Answer = e => e.Cmd == C.cbckMenuEvent ? 1 : 0;
+			Raise(h, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+			Assert.NotNull(Host.WaitFor(h, C.cbckMenuEvent));
+			Assert.False(o_menu.Visible);
 		}
 
 		[Fact]
@@ -100,9 +111,22 @@ namespace CalviDex.Tests
 		{
 			int h = Host.NewBrowser();
 			Assert.Equal(1, BrowserManager.CnFcsCalviDex(h));
+			//1 dall'host blocca il focus: un tasto successivo non arriva all'host
+			Host.Answer = e => e.Cmd == C.cbckSetFocusEvent ? 1 : 0;
+			BrowserManager.StFcsCalviDex(h);
+			Assert.NotNull(Host.WaitFor(h, C.cbckSetFocusEvent));
+			Raise(h, "OnKeyDown", new KeyEventArgs(Keys.A));
+			Host.Pump(200);
+			Assert.Empty(Host.Of(h, C.cbckKeyEvent));
+			Assert.False(Host.Chrome(h).Focused);
+
+			Host.Answer = e => 0;
+			Host.Clear();
 			BrowserManager.StFcsCalviDex(h);
 			Assert.NotNull(Host.WaitFor(h, C.cbckSetFocusEvent));
 			Assert.True(Host.Chrome(h).Focused);
+			Raise(h, "OnKeyDown", new KeyEventArgs(Keys.A));
+			Assert.NotNull(Host.WaitFor(h, C.cbckKeyEvent));
 		}
 	}
 }

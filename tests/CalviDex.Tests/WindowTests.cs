@@ -26,9 +26,10 @@ namespace CalviDex.Tests
 		public void ResourcesLoadFromMemoryWithTheirMimeType()
 		{
 			int h = Host.NewBrowser();
-			AddResource("page", "<html><body>from memory</body></html>");
+			AddResource("Page", "<html><body>from memory</body></html>");
 			AddResource("data", "binary");
-			Host.Navigate(h, "x-tlink-resource://page|text/html");
+			//il nome scritto con maiuscole arriva in minuscolo, come quello conservato
+			Host.Navigate(h, "x-tlink-resource://Page|text/html");
 			Assert.Equal(200, Host.WaitFor(h, C.cbckLoadEndEvent, e => e.Text == "x-tlink-resource://page|text/html").P3);
 			BrowserManager.GtMnFrmSrcCalviDex(h);
 			Assert.Contains("from memory", Host.WaitFor(h, C.cbckSourceHtmlEvent).Text);
