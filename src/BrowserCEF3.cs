@@ -586,17 +586,16 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
         /// <returns></returns>
         public int BrowserItemHasDocument() {
             if (this.mo_frm_chrome == null) { return 0; }
-            // The IBrowser is disposed at the end of this block, so do not keep a reference to it.
-            using (IBrowser frm = mo_frm_chrome.GetBrowser()) {
-                if (frm == null) { return 0; }
-                int ires = 0;
-                try {
-                    ires = frm.HasDocument ? 1 : 0;
-                } catch {
-                    ires = 0;
-                }
-                return ires;
+            // The IBrowser belongs to the control, which keeps using it, so it is not disposed here.
+            IBrowser frm = mo_frm_chrome.GetBrowser();
+            if (frm == null) { return 0; }
+            int ires = 0;
+            try {
+                ires = frm.HasDocument ? 1 : 0;
+            } catch {
+                ires = 0;
             }
+            return ires;
         }
 
         public string BrowserItemGetMainFrameUrl() {

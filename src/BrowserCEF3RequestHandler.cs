@@ -190,7 +190,9 @@ namespace CalviDex
 
 			if (this.mo_reqhand_browser != null)
 			{
-				switch (orequest.TransitionType) //tipo di transizione da cef3
+				//il tipo di origine sta nel byte basso, i qualificatori (avanti/indietro, catena di redirect) nei bit alti
+				TransitionType lo_transition = orequest.TransitionType;
+				switch (((lo_transition & TransitionType.ForwardBack) != 0) ? TransitionType.ForwardBack : (lo_transition & TransitionType.SourceMask)) //tipo di transizione da cef3
 				{
 					case TransitionType.AutoSubFrame: //transizione automatica da frame a frame
 						li_rtransition = 0;

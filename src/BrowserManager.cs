@@ -159,8 +159,11 @@ namespace CalviDex
 						li_return = -13;
 					}
 
-					//inizialzza il controllo CEF3
-					Cef.Initialize(o_cef3browsersettings);
+					//inizialzza il controllo CEF3; se il motore non parte restituisce il codice del passo raggiunto
+					if (!Cef.Initialize(o_cef3browsersettings))
+					{
+						return li_return;
+					}
 					li_return = -14;
 				}
 				li_return = 0;

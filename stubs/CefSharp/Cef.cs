@@ -1,6 +1,8 @@
 // Stand-in per CefSharp (vedi README): l'inizializzazione del motore, le sue impostazioni e gli
 // schemi personalizzati registrati, tenuti per ChromiumWebBrowser. Nessun processo Chromium.
+using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace CefSharp
 {
@@ -17,6 +19,18 @@ namespace CefSharp
 		public static bool Initialize(CefSettings osettings)
 		{
 			if (Settings != null) { return false; }
+			//il motore crea le cartelle della cache e dei dati utente: se non puo, non si inizializza
+			try
+			{
+				foreach (string ls_path in new[] { osettings.CachePath, osettings.UserDataPath })
+				{
+					if (!string.IsNullOrEmpty(ls_path)) { Directory.CreateDirectory(ls_path.Replace('\\', Path.DirectorySeparatorChar)); }
+				}
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 			Settings = osettings;
 			return true;
 		}

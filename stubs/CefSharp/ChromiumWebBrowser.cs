@@ -95,7 +95,8 @@ namespace CefSharp.WinForms
 		#region Comandi del browser
 		public IBrowser GetBrowser() { return mo_frame; }
 
-		public IFrame GetMainFrame() { return mo_frame; }
+		//ogni chiamata da un frame nuovo, che chi lo riceve puo rilasciare
+		public IFrame GetMainFrame() { return new BrowserFrame(this); }
 
 		public void RegisterAsyncJsObject(string sname, object oobject)
 		{
@@ -114,9 +115,10 @@ namespace CefSharp.WinForms
 
 		public void Reload() { MoveInHistory(0, TransitionType.Reload); }
 
-		public void Back() { MoveInHistory(-1, TransitionType.ForwardBack); }
+		//le voci di cronologia vengono da navigazioni esplicite: avanti e indietro ne aggiungono il qualificatore
+		public void Back() { MoveInHistory(-1, TransitionType.Explicit | TransitionType.ForwardBack); }
 
-		public void Forward() { MoveInHistory(1, TransitionType.ForwardBack); }
+		public void Forward() { MoveInHistory(1, TransitionType.Explicit | TransitionType.ForwardBack); }
 
 		//interrompe il caricamento in corso, che termina con LoadError Aborted
 		public void Stop()
@@ -195,7 +197,8 @@ namespace CefSharp.WinForms
 			surl = CanonicalUrl(surl);
 			mb_stop = false;
 			IsLoading = true;
-			Request o_request = new Request(surl, otype);
+			//senza redirect la richiesta e inizio e fine della sua catena
+			Request o_request = new Request(surl, otype | TransitionType.ChainStart | TransitionType.ChainEnd);
 			if (RequestHandler != null && RequestHandler.OnBeforeResourceLoad(this, mo_frame, mo_frame, o_request, null) == CefReturnValue.Cancel)
 			{
 				Fail(surl, CefErrorCode.Aborted, "ERR_ABORTED");
@@ -545,21 +548,23 @@ namespace CefSharp.WinForms
 		#endregion
 
 		#region Oggetti passati agli handler
-		//browser e frame principale insieme; src/ li rilascia dopo ogni uso, il browser resta
+		//browser e frame principale insieme; come nel motore, un browser rilasciato non risponde piu
 		private class BrowserFrame : IBrowser, IFrame
 		{
 			private readonly ChromiumWebBrowser mo_owner;
+			private bool mb_disposed;
 			public BrowserFrame(ChromiumWebBrowser oowner) { mo_owner = oowner; }
+			private ChromiumWebBrowser Owner { get { if (mb_disposed) { throw new ObjectDisposedException("IBrowser"); } return mo_owner; } }
 			public bool IsSame(IBrowser obrowser) { return obrowser == this; }
-			public bool IsLoading { get { return mo_owner.IsLoading; } }
-			public void StopLoad() { mo_owner.Stop(); }
-			public bool HasDocument { get { return mo_owner.HasDocument; } }
-			public IFrame MainFrame { get { return this; } }
+			public bool IsLoading { get { return Owner.IsLoading; } }
+			public void StopLoad() { Owner.Stop(); }
+			public bool HasDocument { get { return Owner.HasDocument; } }
+			public IFrame MainFrame { get { return Owner.mo_frame; } }
 			public bool IsMain { get { return true; } }
 			public string Url { get { return mo_owner.Address; } }
 			public void LoadStringForUrl(string shtml, string surl) { mo_owner.LoadString(shtml, surl); }
 			public void ExecuteJavaScriptAsync(string scode, string sscripturl, int istartline) { mo_owner.ExecuteScriptAsync(scode); }
-			public void Dispose() { }
+			public void Dispose() { mb_disposed = true; }
 		}
 
 		private class Request : IRequest

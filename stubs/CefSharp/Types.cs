@@ -147,7 +147,13 @@ namespace CefSharp
 	public enum CefTerminationStatus { }
 	public enum PostDataElementType { Empty, Bytes, File }
 	public enum ResourceType { MainFrame, SubFrame }
-	public enum TransitionType { Link, Explicit, AutoSubFrame, FormSubmit, Reload, ChainStart, ChainEnd, ForwardBack }
+	//come nel motore: il tipo di origine nel byte basso, i qualificatori nei bit alti
+	[Flags]
+	public enum TransitionType : uint
+	{
+		Link = 0, Explicit = 1, AutoSubFrame = 3, FormSubmit = 7, Reload = 8, SourceMask = 0xFF,
+		ForwardBack = 0x01000000, ChainStart = 0x10000000, ChainEnd = 0x20000000
+	}
 	public enum UrlRequestStatus { }
 	public enum WindowOpenDisposition { NewPopup }
 	#endregion

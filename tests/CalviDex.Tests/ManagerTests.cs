@@ -12,6 +12,12 @@ namespace CalviDex.Tests
 		public void InitialiseStoresPathSeverityCallbackAndRegistersSchemeOnce()
 		{
 			BrowserManager.NNtlzCalviDex();
+			//una cartella della cache che non si puo creare: il motore non parte e l'host non riceve 0
+			string ls_bad = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "calvidex-badpath") + "/";
+			System.IO.Directory.CreateDirectory(ls_bad);
+			System.IO.File.WriteAllText(ls_bad + "Browserv2", "");
+			Assert.NotEqual(0, Host.WithAnsi(ls_bad, (p, n) => BrowserManager.NtlzCalviDex(p, n, 2, Host.CallbackPointer)));
+			Assert.False(Cef.IsInitialized);
 			Assert.Equal(0, Host.WithAnsi(Host.AppPath, (p, n) => BrowserManager.NtlzCalviDex(p, n, 2, Host.CallbackPointer)));
 			Assert.Equal(Host.AppPath, BrowserIni.ms_brwini_apppath);
 			Assert.Equal(2, BrowserIni.mi_brwini_browserlogseverity);

@@ -32,6 +32,8 @@ namespace CalviDex.Tests
 			Assert.Equal(ls_url, Host.Of(h, C.cbckAddressChangeEvent)[0].Text);
 			Assert.Equal(2, Host.Of(h, C.cbckNavStateChangedEvent)[1].P1);
 
+			//la domanda non rilascia il browser del controllo: la seconda risponde come la prima
+			Assert.Equal(1, BrowserManager.HsDcmntCalviDex(h));
 			Assert.Equal(1, BrowserManager.HsDcmntCalviDex(h));
 			Assert.Contains("page a", Source(h));
 			IntPtr p = Marshal.AllocHGlobal(256);
