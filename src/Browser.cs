@@ -15,6 +15,8 @@ namespace CalviDex
         const uint WS_CHILD = 0x40000000;
 
         private BrowserCEF3 mo_brwitem_browser;
+        // Locks on a fixed object: the field can turn null between a member's outer check and its lock.
+        private readonly object mo_brwitem_lock = new object();
 
         [DllImport("user32.dll", SetLastError = true)]
         static extern IntPtr SetParent(IntPtr ihwndChild, IntPtr ihwndNewParent);
@@ -45,7 +47,7 @@ namespace CalviDex
             {
                 if (this.mo_brwitem_browser != null)
                 {
-                    lock (this.mo_brwitem_browser)
+                    lock (this.mo_brwitem_lock)
                     {
                         if (this.mo_brwitem_browser != null)
                         {
@@ -83,7 +85,7 @@ namespace CalviDex
             {
                 if (this.mo_brwitem_browser != null)
                 {
-                    lock (this.mo_brwitem_browser)
+                    lock (this.mo_brwitem_lock)
                     {
                         if (this.mo_brwitem_browser != null)
                         {
@@ -109,7 +111,7 @@ namespace CalviDex
                 // Conversion happens before the lock so the host's buffer is copied without
                 // holding the browser lock.
                 string surl = Marshal.PtrToStringAnsi(purl, ilen);
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -126,21 +128,21 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
                         this.mo_brwitem_browser.CloseForm();
                     }
+                    this.mo_brwitem_browser = null;
                 }
             }
-            this.mo_brwitem_browser = null;
         }
         public void SetBrowserVisible(bool bvisible)
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -153,7 +155,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -166,7 +168,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -183,7 +185,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -197,7 +199,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -210,7 +212,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -223,7 +225,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -236,7 +238,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -249,7 +251,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -265,7 +267,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -283,7 +285,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -297,7 +299,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -314,7 +316,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -337,7 +339,7 @@ namespace CalviDex
             if ((this.mo_brwitem_browser != null) && (pjavascript != IntPtr.Zero) && (ilen > 0))
             {
                 string sjavascript = Marshal.PtrToStringAnsi(pjavascript, ilen);
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -355,7 +357,7 @@ namespace CalviDex
             if ((this.mo_brwitem_browser != null) && (pshtml != IntPtr.Zero) && (ilen > 0))
             {
                 string shtml = Marshal.PtrToStringAnsi(pshtml, ilen);
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -368,7 +370,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -385,7 +387,7 @@ namespace CalviDex
         {
             if (this.mo_brwitem_browser != null)
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -402,7 +404,7 @@ namespace CalviDex
             if ((this.mo_brwitem_browser != null) && (pseval != IntPtr.Zero) && (ilen > 0))
             {
                 string seval = Marshal.PtrToStringAnsi(pseval, ilen);
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
@@ -421,7 +423,7 @@ namespace CalviDex
         {
             if ((this.mo_brwitem_browser != null) && (this.mi_brwitem_parentoriginal == IntPtr.Zero) && (icontrolhwnd != IntPtr.Zero))
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if ((this.mo_brwitem_browser != null) && (this.mo_brwitem_browser.Handle != IntPtr.Zero))
                     {
@@ -440,7 +442,7 @@ namespace CalviDex
         {
             if ((this.mo_brwitem_browser != null) && (this.mi_brwitem_parentoriginal != IntPtr.Zero))
             {
-                lock (this.mo_brwitem_browser)
+                lock (this.mo_brwitem_lock)
                 {
                     if (this.mo_brwitem_browser != null)
                     {
