@@ -125,7 +125,7 @@ namespace CalviDex.Schemes
 				{
 					case 0: //controlla se e stato trasmesso il nome della risorsa
 						//controlla se la risorsa e trasmessa con doppio simbolo uguale
-						if (s_tmp.Substring(0, 2) == "//")
+						if (s_tmp.StartsWith("//"))
 						{
 							ms_ressheme_resourcename = s_tmp.Substring(2);
 						}
