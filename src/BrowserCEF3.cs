@@ -244,7 +244,7 @@ string.Format("Impossibile raggiungere la pagina \"{0}\".<br><br>Rilevato errore
             try {
                 // Counts calls in progress; closing waits until this is back to zero so the
                 // control is not disposed under an active host call.
-                mi_frm_calling++;
+                System.Threading.Interlocked.Increment(ref mi_frm_calling);
                 if (this.InvokeRequired) {
                 try {
                     this.Invoke(new Action(() => {
@@ -257,7 +257,7 @@ string.Format("Impossibile raggiungere la pagina \"{0}\".<br><br>Rilevato errore
                 }
             } catch {
             } finally {
-                mi_frm_calling--;
+                System.Threading.Interlocked.Decrement(ref mi_frm_calling);
             }
             return bres;
         }
@@ -265,9 +265,8 @@ string.Format("Impossibile raggiungere la pagina \"{0}\".<br><br>Rilevato errore
         private delegate int CCallBackDelegate(TAG_BRWCALLBACK ocallbackstruct);
 
         bool RunCallBackMainInternal(BrowserIni.TCallBackCommand ocmd, string sparam1, int iparam1, int iparam2, int iparam3) {
-            // Repeats the modal check, so load start/end events let through by RunCallBack are
-            // still suppressed here.
-            if (mb_frm_showmodalmode || this.mb_frm_unloading) { return true; }
+            // Repeats RunCallBack's checks, which let load start/end through in modal mode.
+            if ((mb_frm_showmodalmode && ocmd != BrowserIni.TCallBackCommand.cbckLoadStartEvent && ocmd != BrowserIni.TCallBackCommand.cbckLoadEndEvent) || this.mb_frm_unloading) { return true; }
             bool bret = false;
             // Zero means the host has not registered a callback function yet.
             if (BrowserIni.mi_brwini_callbackfunc == 0) { return bret;  }

@@ -127,14 +127,14 @@ namespace CalviDex.Tests
 		}
 
 		[Fact]
-		public void ModalModeMutesEveryEvent()
+		public void ModalModeMutesEveryEventButLoadStartAndEnd()
 		{
 			int h = Host.NewBrowser();
 			BrowserManager.StShwMdlMdCalviDex(h);
 			Host.Navigate(h, Host.Url("a"));
 			Host.Pump(1000);
 			Assert.Equal(Host.Url("a"), Host.Chrome(h).Address);
-			Assert.Empty(Host.Events);
+			Assert.Equal(new[] { C.cbckLoadStartEvent, C.cbckLoadEndEvent }, Host.Events.ConvertAll(e => e.Cmd).ToArray());
 		}
 
 		[Fact]
