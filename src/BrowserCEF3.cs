@@ -377,15 +377,15 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
         /// only for the duration of the call, so the host must copy it before returning. An empty
         /// string sends nothing and returns false.
         /// </summary>
-        private bool RunCallBackByString(TAG_BRWCALLBACK ocallbackstruct, CCallBackDelegate ocallback, string snewaddress, int iparam1) {
+        private bool RunCallBackByString(TAG_BRWCALLBACK ocallbackstruct, CCallBackDelegate ocallback, string sparam1, int iparam1) {
             IntPtr osharemem = IntPtr.Zero;
             bool bres = false;
-            if (snewaddress.Length == 0) { return false; }
+            if (sparam1.Length == 0) { return false; }
             try {
-                osharemem = Marshal.StringToHGlobalAnsi(snewaddress);
+                osharemem = Marshal.StringToHGlobalAnsi(sparam1);
                 // The pointer is narrowed to int, so it fits only in a 32-bit process.
                 ocallbackstruct.mi_brwcbk_param1 = (int)osharemem;
-                ocallbackstruct.mi_brwcbk_param2 = snewaddress.Length;
+                ocallbackstruct.mi_brwcbk_param2 = sparam1.Length;
                 ocallbackstruct.mi_brwcbk_param3 = iparam1;
                 bres = ocallback(ocallbackstruct) != 0;
             } catch { } finally {
@@ -394,12 +394,12 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
             return bres;
         }
 
-        private bool RunCallBackByInteger(TAG_BRWCALLBACK ocallbackstruct, CCallBackDelegate ocallback, int ikey, int ieventtype, int iissystemkey) {
+        private bool RunCallBackByInteger(TAG_BRWCALLBACK ocallbackstruct, CCallBackDelegate ocallback, int iparam1, int iparam2, int iparam3) {
             bool bres = false;
             try {
-                ocallbackstruct.mi_brwcbk_param1 = ikey;
-                ocallbackstruct.mi_brwcbk_param2 = ieventtype;
-                ocallbackstruct.mi_brwcbk_param3 = iissystemkey;
+                ocallbackstruct.mi_brwcbk_param1 = iparam1;
+                ocallbackstruct.mi_brwcbk_param2 = iparam2;
+                ocallbackstruct.mi_brwcbk_param3 = iparam3;
                 bres = ocallback(ocallbackstruct) != 0;
             } catch { }
             return bres;
@@ -586,11 +586,11 @@ string.Format("il file \"{0}\" &egrave; attualmente in fase di scarico.<br><br>C
         public int BrowserItemHasDocument() {
             if (this.mo_frm_chrome == null) { return 0; }
             // The IBrowser belongs to the control, which keeps using it, so it is not disposed here.
-            IBrowser frm = mo_frm_chrome.GetBrowser();
-            if (frm == null) { return 0; }
+            IBrowser obrw = mo_frm_chrome.GetBrowser();
+            if (obrw == null) { return 0; }
             int ires = 0;
             try {
-                ires = frm.HasDocument ? 1 : 0;
+                ires = obrw.HasDocument ? 1 : 0;
             } catch {
                 ires = 0;
             }

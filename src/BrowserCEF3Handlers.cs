@@ -5,10 +5,10 @@ using System.Windows.Forms;
 
 namespace CalviDex {
     public class BrowserCEF3KeyboardHandler : IKeyboardHandler {
-        BrowserCEF3 mo_kyehand_browser = null;
+        BrowserCEF3 mo_keyhand_browser = null;
 
         public BrowserCEF3KeyboardHandler(BrowserCEF3 obrowser) {
-            this.mo_kyehand_browser = obrowser;
+            this.mo_keyhand_browser = obrowser;
         }
 
         /// <summary>
@@ -18,8 +18,8 @@ namespace CalviDex {
         public bool OnKeyEvent(IWebBrowser obrowserControl, IBrowser obrowser, KeyType otype, int iwindowsKeyCode, int inativeKeyCode, CefEventFlags omodifiers, bool bisSystemKey) {
             bool bres = false;
 
-            if (mo_kyehand_browser != null) {
-                bres = mo_kyehand_browser.RunCallBack(BrowserIni.TCallBackCommand.cbckKeyEvent,
+            if (mo_keyhand_browser != null) {
+                bres = mo_keyhand_browser.RunCallBack(BrowserIni.TCallBackCommand.cbckKeyEvent,
                     "", iwindowsKeyCode, (int)otype, Convert.ToInt32(bisSystemKey));
             }
             return bres;

@@ -397,7 +397,7 @@ namespace CalviDex
 			{
 				return 0;
 			}
-			int    li_lenghtreal = 0;
+			int    li_lengthreal = 0;
 			IntPtr p_tempzero    = IntPtr.Zero;
 			try
 			{
@@ -412,7 +412,7 @@ namespace CalviDex
 
 				//copia la stringa all'interno dello spazio trasmesso dal chiamante
 				Marshal.Copy(larr_url, 0, purl, larr_url.Length);
-				li_lenghtreal        = ls_temp.Length;
+				li_lengthreal        = ls_temp.Length;
 			}
 			catch
 			{
@@ -424,7 +424,7 @@ namespace CalviDex
 				Marshal.FreeHGlobal(p_tempzero);
 			}
 			//restituisce il valore
-			return li_lenghtreal;
+			return li_lengthreal;
 		}
 
 		//procedura che visualizza in mondo modale le Dev Tools

@@ -36,7 +36,7 @@ namespace CalviDex.Schemes
 		}
 		#endregion
 
-		#region Implementazione IResoureHandler
+		#region Implementazione IResourceHandler
 		//procedura di cancellazione del processo in esecuzione
 		public void Cancel()
 		{
@@ -177,11 +177,11 @@ namespace CalviDex.Schemes
 					// The write size is bounded by the output stream's length and by the bytes
 					// still unread.
 					int li_length                = (int)odataout.Length;
-					int li_leftbites             = moarr_ressheme_buffer.Length - mi_ressheme_readoffset;
+					int li_leftbytes             = moarr_ressheme_buffer.Length - mi_ressheme_readoffset;
 
-					if (li_length > li_leftbites)
+					if (li_length > li_leftbytes)
 					{
-						li_length                = li_leftbites;
+						li_length                = li_leftbytes;
 					}
 					odataout.Write(moarr_ressheme_buffer, mi_ressheme_readoffset, li_length);
 
