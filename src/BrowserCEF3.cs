@@ -240,7 +240,6 @@ string.Format("Impossibile raggiungere la pagina \"{0}\".<br><br>Rilevato errore
             if (mo_frm_chrome == null) { return false; }
             if (this.mb_frm_unloading) { return true; }
             if (mb_frm_showmodalmode && ocmd != BrowserIni.TCallBackCommand.cbckLoadStartEvent && ocmd != BrowserIni.TCallBackCommand.cbckLoadEndEvent) { return true; }
-            if (this == null) { return true; }
             try {
                 // Counts calls in progress; closing waits until this is back to zero so the
                 // control is not disposed under an active host call.
@@ -343,8 +342,7 @@ string.Format("Impossibile raggiungere la pagina \"{0}\".<br><br>Rilevato errore
                             // Zero here means a download has just begun; if the browser is still
                             // on the blank start page, a waiting notice is shown in its place.
                             if (iparam1 == 0) {
-                                string ss = mo_frm_chrome.Address;
-                                if (ss == "about:blank") {
+                                if (mo_frm_chrome.Address == "about:blank") {
                                     string effectMessage =
             @"<html><head><style>body {background-color: white;}
 p    {color: #262626; font-family:segoe ui; font-size:20px; font-weight:lighter;}

@@ -73,8 +73,6 @@ namespace CalviDex
 					BrowserIni.mi_brwini_callbackfunc = icallbackfunc;
 				}
 
-				li_return = -4;
-
 				//5. inizializza il controllo CEF3
 				li_return = -5;
 				// CEF can be initialized only once per process, so later calls skip all settings
@@ -116,7 +114,6 @@ namespace CalviDex
 						//lingua da utilizzare per l'interfaccia e il rendering del contenuto
 						o_cef3browsersettings.Locale                         = "It";
 
-						li_return = -8;
 						li_return = -9;
 
 						//registra lo schema custom
