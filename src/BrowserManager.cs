@@ -60,7 +60,7 @@ namespace CalviDex
 				//2. individua la log severity passata
 				li_return = -2;
 				// Only 0 to 4 or 99 are accepted; any other value leaves the previous severity.
-				if ((ilogseverity > -1 && ilogseverity < 5) || ilogseverity == 99)
+				if ((ilogseverity > -1 && ilogseverity < 5) || ilogseverity == (int)LogSeverity.Disable)
 				{
 					BrowserIni.mi_brwini_browserlogseverity = ilogseverity;
 				}
@@ -132,7 +132,7 @@ namespace CalviDex
 						{
 							// 99 is the switch that turns logging off; otherwise the stored
 							// severity is cast straight to LogSeverity.
-							if (ilogseverity == 99)
+							if (ilogseverity == (int)LogSeverity.Disable)
 							{
 								o_cef3browsersettings.LogSeverity = LogSeverity.Disable;
 							}
