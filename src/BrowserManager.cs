@@ -217,7 +217,7 @@ namespace CalviDex
 			}
 		}
 
-		//procedura che permette l'aggancio del controllo browser dal suo container with
+		//procedura che mostra o nasconde il controllo browser
 		public static void StVsblCalviDex(int ibrowserhandle, int ivisible)
 		{
 			if(!BrowserManager.obrowserlist.ContainsKey(ibrowserhandle))
@@ -266,7 +266,7 @@ namespace CalviDex
 			}
 		}
 
-		//procedura che determina il passaggio di focus al controllo browser
+		//funzione che determina se il controllo browser puo ricevere il focus
 		public static int CnFcsCalviDex(int ibrowserhandle)
 		{
 			if(!BrowserManager.obrowserlist.ContainsKey(ibrowserhandle))
@@ -487,7 +487,7 @@ namespace CalviDex
 			}
 		}
 
-		//procedura che imposta il flag di show minimal flags
+		//procedura che imposta la modalita modale del browser
 		public static void StShwMdlMdCalviDex(int ibrowserhandle)
 		{
 			if(!BrowserManager.obrowserlist.ContainsKey(ibrowserhandle))
@@ -573,7 +573,7 @@ namespace CalviDex
 			}
 		}
 
-		//came che permette il caricamento delle risorse interne al browser
+		//procedura che permette il caricamento delle risorse interne al browser
 		public static void DdRsrcCalviDex(IntPtr presname, int ilenresname, IntPtr pbuff, int ilenbuff)
 		{
 			//converte il nome della risorsa in una stringa ANSI
